@@ -58,7 +58,7 @@ internal static class Program
             Texture = dev.CreateTexture2D(ref d);
             using var r = Texture.QueryInterface<IDXGIResource1>();
             // SECURITY(W-3A): private child object, parent-only DuplicateHandle; never emit the name or NT handle.
-            Handle = r.CreateSharedHandle(null, SharedResourceFlags.Read, null);
+            Handle = r.CreateSharedHandle(null, Vortice.DXGI.SharedResourceFlags.Read, null);
         }
         /// <summary>
         /// The handle is zeroed after closing so a second Dispose, from release and then from the
@@ -108,7 +108,7 @@ internal static class Program
             }
             finally { if(ptr!=IntPtr.Zero)Marshal.Release(ptr); if(interop!=IntPtr.Zero)Marshal.Release(interop); WindowsDeleteString(cls); }
             stage = "D3D_DEVICE";
-            var flags=DeviceCreationFlags.BgraSupport; if(Vortice.Direct3D11.D3D11.D3D11CreateDevice(null,DriverType.Hardware,flags,new[]{FeatureLevel.Level_11_1,FeatureLevel.Level_11_0},out var dev,out var ctx) is var hr && hr.Failure) hr.CheckError();
+            var flags=DeviceCreationFlags.BgraSupport; if(Vortice.Direct3D11.D3D11.D3D11CreateDevice(null,DriverType.Hardware,flags,new[]{FeatureLevel.Level_11_1,FeatureLevel.Level_11_0},out ID3D11Device dev,out ID3D11DeviceContext ctx) is var hr && hr.Failure) hr.CheckError();
             using (dev!) using (ctx!)
             {
                 using var dxgi = ((SharpGen.Runtime.ComObject)dev).QueryInterface<IDXGIDevice>();
