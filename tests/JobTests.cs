@@ -21,7 +21,7 @@ public class JobTests
     {
         using var parent = new Parent(Parent.Init(Parent.Me));
         parent.Next("frame"); var held = parent.Next("frame"); parent.Next("frame");
-        Assert.True(Enumerable.Range(0, 10).Any(_ => parent.Next("stats").GetProperty("drop").GetInt32() > 0));
+        Assert.Contains(Enumerable.Range(0, 10), _ => parent.Next("stats").GetProperty("drop").GetInt32() > 0);
         parent.Send("{\"release\":1}");
         var next = parent.Next("frame");
         Assert.Equal(1, Slot(next)); Assert.NotEqual(Handle(held), Handle(next));
@@ -113,9 +113,7 @@ public class JobTests
     public void BadInitGivesAnError(string init, string code)
     {
         using var parent = new Parent(init.Replace("PID", Parent.Me.ToString()));
-        var error = parent.Next("error");
-        Assert.Equal(code, error.GetProperty("error").GetString());
-        if (code == "SOURCE_CHANGED") Assert.Equal("INIT", error.GetProperty("stage").GetString());
-        Assert.Equal(1, parent.Exit());
+        // All three fail before the capture item is made, at stage INIT.
+        Assert.Equal("INIT", parent.Fails(code).GetProperty("stage").GetString());
     }
 }

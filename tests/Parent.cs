@@ -11,9 +11,9 @@ sealed class Parent : IDisposable
     public static string Init(int pid) => $"{{\"hwnd\":\"100\",\"pid\":{pid},\"windowPid\":{Me}}}";
     readonly string dir = Directory.CreateTempSubdirectory().FullName;
     readonly Process p;
-    public Parent(string? init, int owner = 0)
+    public Parent(string? init)
     {
-        Window(owner == 0 ? Me : owner, 640, 480);
+        Window(Me, 640, 480);
         var start = new ProcessStartInfo("mono", Exe) { RedirectStandardInput = true, RedirectStandardOutput = true };
         start.Environment["STUB_WINDOWS"] = Path.Combine(dir, "windows");
         p = Process.Start(start)!; p.StandardInput.AutoFlush = true;
@@ -37,7 +37,7 @@ sealed class Parent : IDisposable
         }
     }
     public int Exit() { Assert.True(p.WaitForExit(30000), "no exit in 30 s"); return p.ExitCode; }
-    public void Fails(string code) { Assert.Equal(code, Next("error").GetProperty("error").GetString()); Assert.Equal(1, Exit()); }
+    public JsonElement Fails(string code) { var e = Next("error"); Assert.Equal(code, e.GetProperty("error").GetString()); Assert.Equal(1, Exit()); return e; }
     public string Rest() { Exit(); return p.StandardOutput.ReadToEnd(); }
     public void CloseInput() => p.StandardInput.Close();
     public void Dispose() { if (!p.HasExited) p.Kill(); p.Dispose(); Directory.Delete(dir, true); }
