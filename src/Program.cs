@@ -57,7 +57,7 @@ internal static class Program
             };
             Texture = dev.CreateTexture2D(ref d);
             using var r = Texture.QueryInterface<IDXGIResource1>();
-            // SECURITY(W-3A): private child object, parent-only DuplicateHandle; never emit the name or NT handle.
+            // Private child object, parent-only DuplicateHandle; never emit the name or NT handle.
             Handle = r.CreateSharedHandle(null, Vortice.DXGI.SharedResourceFlags.Read, null);
         }
         /// <summary>
@@ -94,7 +94,7 @@ internal static class Program
             w = OpenProcess(0x100040,false,pid); if (w==IntPtr.Zero) throw new Exception("PARENT_UNAVAILABLE");
             using var parent = Process.GetProcessById(pid);
             var commands = new ConcurrentQueue<int>();
-            // SECURITY(W-3A): stdin is a tiny, hard-bounded control channel; release frees one child buffer.
+            // stdin is a tiny, hard-bounded control channel; release frees one child buffer.
             _ = Task.Run(() => { try { string? l; while ((l=Console.ReadLine())!=null) { if(l.Length>1024)break; using var doc=JsonDocument.Parse(l); if(doc.RootElement.TryGetProperty("release",out var r)) commands.Enqueue(r.GetInt32()); else break; } } catch {} stopping=true; });
             stage = "CREATE_ITEM";
             var itemGuid = typeof(ItemInterop).GUID;
@@ -114,7 +114,7 @@ internal static class Program
                 using var dxgi = ((SharpGen.Runtime.ComObject)dev).QueryInterface<IDXGIDevice>();
                 stage = "WINRT_DEVICE";
                 Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(((SharpGen.Runtime.CppObject)dxgi).NativePointer,out IntPtr a)); IDirect3DDevice winrtDevice; try{winrtDevice=MarshalInterface<IDirect3DDevice>.FromAbi(a);}finally{Marshal.Release(a);}
-                // W-5 device lifetime: stop/dispose session and frame pool before callback/device cleanup.
+                // Device lifetime: stop/dispose session and frame pool before callback/device cleanup.
                 var size=item.Size; if(size.Width<1 || size.Height<1 || size.Width>8192 || size.Height>8192 || (long)size.Width*size.Height>16777216) throw new Exception("SIZE_UNSUPPORTED");
                 stage = "FRAME_POOL";
                 using var pool=Direct3D11CaptureFramePool.CreateFreeThreaded(winrtDevice,DirectXPixelFormat.B8G8R8A8UIntNormalized,2,size);
@@ -248,7 +248,7 @@ internal static class Program
                     lastGpuWaitMs=gpuWait.Elapsed.TotalMilliseconds;
                     gpuWaitTotalMs+=lastGpuWaitMs;
                     maxGpuWaitMs=Math.Max(maxGpuWaitMs,lastGpuWaitMs);
-                    // SECURITY(W-3A): publish only after GPU copy completes; parent-only transfer mask.
+                    // Publish only after GPU copy completes; parent-only transfer mask.
                     if(!DuplicateHandle(GetCurrentProcess(),s.Handle,w,out IntPtr parentHandle,0,false,2)) throw new Exception("HANDLE_TRANSFER_FAILED");
                     // A busy slot is never written again until the parent sends a release for its
                     // index.
