@@ -108,12 +108,12 @@ internal static class Program
             }
             finally { if(ptr!=IntPtr.Zero)Marshal.Release(ptr); if(interop!=IntPtr.Zero)Marshal.Release(interop); WindowsDeleteString(cls); }
             stage = "D3D_DEVICE";
-            var flags=DeviceCreationFlags.BgraSupport; if(Vortice.Direct3D11.D3D11.D3D11CreateDevice(null,DriverType.Hardware,flags,new[]{FeatureLevel.Level_11_1,FeatureLevel.Level_11_0},out ID3D11Device dev,out ID3D11DeviceContext ctx) is var hr && hr.Failure) hr.CheckError();
-            using (dev!) using (ctx!)
+            if(Vortice.Direct3D11.D3D11.D3D11CreateDevice(null,DriverType.Hardware,DeviceCreationFlags.BgraSupport,new[]{FeatureLevel.Level_11_1,FeatureLevel.Level_11_0},out ID3D11Device dev,out ID3D11DeviceContext ctx) is var hr && hr.Failure) hr.CheckError();
+            using (dev) using (ctx)
             {
-                using var dxgi = ((SharpGen.Runtime.ComObject)dev).QueryInterface<IDXGIDevice>();
+                using var dxgi = dev.QueryInterface<IDXGIDevice>();
                 stage = "WINRT_DEVICE";
-                Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(((SharpGen.Runtime.CppObject)dxgi).NativePointer,out IntPtr a)); IDirect3DDevice winrtDevice; try{winrtDevice=MarshalInterface<IDirect3DDevice>.FromAbi(a);}finally{Marshal.Release(a);}
+                Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer,out IntPtr a)); IDirect3DDevice winrtDevice; try{winrtDevice=MarshalInterface<IDirect3DDevice>.FromAbi(a);}finally{Marshal.Release(a);}
                 // Device lifetime: stop/dispose session and frame pool before callback/device cleanup.
                 var size=item.Size; if(size.Width<1 || size.Height<1 || size.Width>8192 || size.Height>8192 || (long)size.Width*size.Height>16777216) throw new Exception("SIZE_UNSUPPORTED");
                 stage = "FRAME_POOL";
@@ -125,8 +125,8 @@ internal static class Program
                 stage = "SHARED_TEXTURES";
                 // Three slots against a pool of two lets the parent hold frames while capture
                 // continues.
-                for(int i=0;i<3;i++) slots.Add(new Slot(dev!,(uint)size.Width,(uint)size.Height));
-                using var done=dev!.CreateQuery(new QueryDescription(QueryType.Event));
+                for(int i=0;i<3;i++) slots.Add(new Slot(dev,(uint)size.Width,(uint)size.Height));
+                using var done=dev.CreateQuery(new QueryDescription(QueryType.Event));
                 stage = "HIRES_TIMER";
                 using var timer=new PrecisionWaiter();
                 long arrivalEvents=0;
@@ -166,7 +166,7 @@ internal static class Program
                         // being reused. So a handle the parent still holds never points at a
                         // texture that gets overwritten, and the time spent is added to the
                         // allocation metrics.
-                        slots[rel].Dispose(); slots[rel]=new Slot(dev!,(uint)size.Width,(uint)size.Height);
+                        slots[rel].Dispose(); slots[rel]=new Slot(dev,(uint)size.Width,(uint)size.Height);
                         var allocationMs=allocationWatch.Elapsed.TotalMilliseconds;
                         allocationTotalMs+=allocationMs; maxAllocationMs=Math.Max(maxAllocationMs,allocationMs);
                     }
@@ -184,7 +184,7 @@ internal static class Program
                         if(slots.Any(s=>s.Busy)){ if(now-pendingAt>3000)throw new Exception("RESIZE_BUSY"); timer.Wait(1); continue;}
                         foreach(var old in slots) old.Dispose(); slots.Clear(); size=next;
                         var reallocationWatch=Stopwatch.StartNew();
-                        for(int i=0;i<3;i++) slots.Add(new Slot(dev!,(uint)size.Width,(uint)size.Height));
+                        for(int i=0;i<3;i++) slots.Add(new Slot(dev,(uint)size.Width,(uint)size.Height));
                         var reallocationMs=reallocationWatch.Elapsed.TotalMilliseconds;
                         allocationTotalMs+=reallocationMs; maxAllocationMs=Math.Max(maxAllocationMs,reallocationMs);
                         // The pool is recreated at the new size only after the slots are rebuilt,
