@@ -76,7 +76,7 @@ internal static class Program
 
     private static int Main()
     {
-        var slots = new List<Slot>(); IntPtr w=IntPtr.Zero;
+        var slots = new List<Slot>(); IntPtr parentProcess=IntPtr.Zero;
         try
         {
             Marshal.ThrowExceptionForHR(RoInitialize(1));
@@ -91,20 +91,20 @@ internal static class Program
             // handle could point at another application's window.
             if (!IsWindow(hwnd) || GetWindowThreadProcessId(hwnd,out var actualPid)==0 || actualPid!=windowPid) throw new Exception("SOURCE_CHANGED");
             if (!GraphicsCaptureSession.IsSupported()) throw new Exception("WGC_UNSUPPORTED");
-            w = OpenProcess(0x100040,false,pid); if (w==IntPtr.Zero) throw new Exception("PARENT_UNAVAILABLE");
+            parentProcess = OpenProcess(0x100040,false,pid); if (parentProcess==IntPtr.Zero) throw new Exception("PARENT_UNAVAILABLE");
             using var parent = Process.GetProcessById(pid);
             var commands = new ConcurrentQueue<int>();
             // stdin is a tiny, hard-bounded control channel; release frees one child buffer.
             _ = Task.Run(() => { try { string? l; while ((l=Console.ReadLine())!=null) { if(l.Length>1024)break; using var doc=JsonDocument.Parse(l); if(doc.RootElement.TryGetProperty("release",out var r)) commands.Enqueue(r.GetInt32()); else break; } } catch {} stopping=true; });
             stage = "CREATE_ITEM";
-            var itemGuid = typeof(ItemInterop).GUID;
+            var interopGuid = typeof(ItemInterop).GUID;
             // The length argument must equal the character count of the class name, which is 44.
             WindowsCreateString("Windows.Graphics.Capture.GraphicsCaptureItem", 44, out IntPtr cls); IntPtr interop=IntPtr.Zero, ptr=IntPtr.Zero;
             GraphicsCaptureItem item;
             try {
-                Marshal.ThrowExceptionForHR(RoGetActivationFactory(cls,ref itemGuid,out interop));
+                Marshal.ThrowExceptionForHR(RoGetActivationFactory(cls,ref interopGuid,out interop));
                 var f=(ItemInterop)Marshal.GetObjectForIUnknown(interop);
-                var constant=new Guid("79c3f95b-31f7-4ec2-a464-632ef5d30760"); ptr=f.CreateForWindow(hwnd,ref constant); item=MarshalInterface<GraphicsCaptureItem>.FromAbi(ptr); Marshal.ReleaseComObject(f);
+                var itemGuid=new Guid("79c3f95b-31f7-4ec2-a464-632ef5d30760"); ptr=f.CreateForWindow(hwnd,ref itemGuid); item=MarshalInterface<GraphicsCaptureItem>.FromAbi(ptr); Marshal.ReleaseComObject(f);
             }
             finally { if(ptr!=IntPtr.Zero)Marshal.Release(ptr); if(interop!=IntPtr.Zero)Marshal.Release(interop); WindowsDeleteString(cls); }
             stage = "D3D_DEVICE";
@@ -113,7 +113,7 @@ internal static class Program
             {
                 using var dxgi = dev.QueryInterface<IDXGIDevice>();
                 stage = "WINRT_DEVICE";
-                Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer,out IntPtr a)); IDirect3DDevice winrtDevice; try{winrtDevice=MarshalInterface<IDirect3DDevice>.FromAbi(a);}finally{Marshal.Release(a);}
+                Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer,out IntPtr winrtDevicePtr)); IDirect3DDevice winrtDevice; try{winrtDevice=MarshalInterface<IDirect3DDevice>.FromAbi(winrtDevicePtr);}finally{Marshal.Release(winrtDevicePtr);}
                 // Device lifetime: stop/dispose session and frame pool before callback/device cleanup.
                 var size=item.Size; if(size.Width<1 || size.Height<1 || size.Width>8192 || size.Height>8192 || (long)size.Width*size.Height>16777216) throw new Exception("SIZE_UNSUPPORTED");
                 stage = "FRAME_POOL";
@@ -249,7 +249,7 @@ internal static class Program
                     gpuWaitTotalMs+=lastGpuWaitMs;
                     maxGpuWaitMs=Math.Max(maxGpuWaitMs,lastGpuWaitMs);
                     // Publish only after GPU copy completes; parent-only transfer mask.
-                    if(!DuplicateHandle(GetCurrentProcess(),s.Handle,w,out IntPtr parentHandle,0,false,2)) throw new Exception("HANDLE_TRANSFER_FAILED");
+                    if(!DuplicateHandle(GetCurrentProcess(),s.Handle,parentProcess,out IntPtr parentHandle,0,false,2)) throw new Exception("HANDLE_TRANSFER_FAILED");
                     // A busy slot is never written again until the parent sends a release for its
                     // index.
                     s.Busy=true;
@@ -264,6 +264,6 @@ internal static class Program
             string code=ex.Message; if(!Regex.IsMatch(code,"^[A-Z_]{3,64}$")) code="NATIVE_CAPTURE_FAILED";
             Send(new{type="error",error=code,stage,hresult=ex.HResult}); return 1;
         }
-        finally { foreach(var s in slots) s.Dispose(); if(w!=IntPtr.Zero)CloseHandle(w); }
+        finally { foreach(var s in slots) s.Dispose(); if(parentProcess!=IntPtr.Zero)CloseHandle(parentProcess); }
     }
 }
