@@ -221,7 +221,7 @@ internal static class Program
                     if(frame is null){emptyPolls++;continue;}
                     // Both sides are QPC-based milliseconds. An age that is negative or at least
                     // 60000 ms is reported as null, not as a number.
-                    var systemAgeMs=System.Diagnostics.Stopwatch.GetTimestamp()*1000.0/System.Diagnostics.Stopwatch.Frequency-frame.SystemRelativeTime.TotalMilliseconds;
+                    var systemAgeMs=Stopwatch.GetTimestamp()*1000.0/Stopwatch.Frequency-frame.SystemRelativeTime.TotalMilliseconds;
                     lastSourceAgeMs=systemAgeMs>=0 && systemAgeMs<60000?systemAgeMs:null;
                     // A size change does not publish this frame; it records the new size and lets
                     // the resize step rebuild everything on a later pass. A zero-sized frame is
